@@ -88,6 +88,7 @@ namespace garvaFen
 		public cAliases (string DefaultPageName)
 		{
 			m_sDefaultPageName = DefaultPageName;
+			cAlias.m_sDefaultPageName = m_sDefaultPageName;
 		}
 		
 		
@@ -96,6 +97,8 @@ namespace garvaFen
 		{
 			m_sDefaultPageName = DefaultPageName;
 			m_sParamName = DefaultParamName;
+			cAlias.m_sDefaultPageName = m_sDefaultPageName;
+			cAlias.m_sParamName = m_sParamName;
 		}
 		
 		
@@ -232,9 +235,9 @@ namespace garvaFen
 		private cAliases m_theChildren;
 		
 		
-		//Default page name.
-		private static string m_sDefaultPageName = "Page.aspx";
-		private static string m_sParamName = "p_PageAlias";
+		//Default page name, set by the cAliases constructors that take one.
+		internal static string m_sDefaultPageName = "Page.aspx";
+		internal static string m_sParamName = "p_PageAlias";
 		public static bool IsUsePage404 = false;
 		public static string SiteUrl = "";
 
