@@ -111,7 +111,7 @@ namespace QA_FindWordNET
         public static bool IsBreak(char c)
         {
             int n = Convert.ToInt16(c);
-            return n < 48 || (n > 58 && n < 64)
+            return n < 48 || (n >= 58 && n <= 64)
                 || (n > 90 && n < 97) || (c > 122 && c < 192);
         }
 
@@ -208,10 +208,9 @@ namespace QA_FindWordNET
 
         private static string[] SplitSearchText(string searchText)
         {
-            // Leading or trailing punctuation yields empty entries; searching an empty string
-            // would return no index, so IndexOf(…, n) with it matches everywhere, and filtering
-            // these out matters when callers pass such input.
-            return Regex.Split(searchText, @"[^\w]+");
+            // Leading or trailing punctuation yields empty entries; an empty string would match
+            // everywhere, so they are left out.
+            return Regex.Split(searchText, @"[^\w]+").Where(n => n.Length > 0).ToArray();
             
         }
 
