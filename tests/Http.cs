@@ -26,6 +26,7 @@ namespace Tests
 				byte[] aBody = Encoding.GetEncoding(sCharset).GetBytes(sBody);
 				aResponse.ContentType = "text/html; charset=" + sCharset;
 				aResponse.ContentLength64 = aBody.Length;
+				aResponse.KeepAlive = false;
 				aResponse.OutputStream.Write(aBody, 0, aBody.Length);
 				aResponse.Close();
 				aListener.Stop();
