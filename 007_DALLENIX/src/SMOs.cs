@@ -471,7 +471,7 @@ namespace DALLENIX
         /// </summary>
         public void CreateUser(string dbName, string login, string name )
         {
-            ExecuteQuery(ClearInput(dbName), String.Format("EXEC sp_adduser '{0}', '{1}', 'db_owner'", QuoteString(name), QuoteString(login)));
+            ExecuteQuery(ClearInput(dbName), String.Format("EXEC sp_adduser '{0}', '{1}', 'db_owner'", QuoteString(login), QuoteString(name)));
         }
 
         public void DropUser(string dbName, string name)
