@@ -47,15 +47,7 @@ namespace Example
 		private static Type FindType(string sName)
 		{
 			foreach (string sFile in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll")) {
-				Type[] aTypes;
-				try {
-					aTypes = Assembly.LoadFrom(sFile).GetTypes();
-				} catch (ReflectionTypeLoadException e) {
-					aTypes = e.Types.Where(t => t != null).ToArray();
-				} catch (BadImageFormatException) {
-					continue;
-				}
-				foreach (Type t in aTypes) {
+				foreach (Type t in Assembly.LoadFrom(sFile).GetTypes()) {
 					ProgIdAttribute aProgId = (ProgIdAttribute)Attribute.GetCustomAttribute(t, typeof(ProgIdAttribute));
 					if (t.FullName == sName || (aProgId != null && aProgId.Value == sName)) {
 						return t;

@@ -114,18 +114,6 @@ namespace Microsoft.SqlServer.Management.Smo
 		}
 	}
 
-	public class User
-	{
-		internal User(string sName, string sLogin)
-		{
-			Name = sName;
-			Login = sLogin;
-		}
-
-		public string Name { get; private set; }
-		public string Login { get; private set; }
-	}
-
 	public class Database
 	{
 		private const string QuotedName = @"\[((?:[^\]]|\]\])*)\]";
@@ -139,12 +127,13 @@ namespace Microsoft.SqlServer.Management.Smo
 			m_aServer = aServer;
 			Name = sName;
 			m_aData = aData;
-			Users = new NamedCollection<User>();
+			Users = new NamedCollection<Login>();
 			RebuiltCatalogs = new List<string>();
 		}
 
 		public string Name { get; private set; }
-		public NamedCollection<User> Users { get; private set; }
+		// Each user by its name, with its login.
+		public NamedCollection<Login> Users { get; private set; }
 		// The full-text catalogs that sp_fulltext_catalog was asked to rebuild, in turn.
 		public List<string> RebuiltCatalogs { get; private set; }
 
@@ -183,7 +172,7 @@ namespace Microsoft.SqlServer.Management.Smo
 				if (!m_aServer.Logins.Contains(Unquote(m, 1))) {
 					throw new Exception("'" + Unquote(m, 1) + "' is not a valid login or you do not have permission.");
 				}
-				Users.m_aItems[Unquote(m, 2)] = new User(Unquote(m, 2), Unquote(m, 1));
+				Users.m_aItems[Unquote(m, 2)] = m_aServer.Logins[Unquote(m, 1)];
 			} else if (Is(sSql, "EXEC sp_dropuser " + QuotedText, out m)) {
 				if (!Users.m_aItems.Remove(Unquote(m, 1))) {
 					throw new Exception("User '" + Unquote(m, 1) + "' does not exist in the current database.");
