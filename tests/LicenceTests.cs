@@ -43,6 +43,7 @@ namespace Tests
 		[Fact]
 		public void CheckWithoutTheRegistryKeyThrows()
 		{
+			Dispose();
 			Assert.Equal("Cannot find licence path in Registry", Assert.ThrowsAny<Exception>(() => new LicenceChecker().Check()).Message);
 		}
 
