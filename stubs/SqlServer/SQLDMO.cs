@@ -27,7 +27,7 @@ namespace SQLDMO
 		// Runs "USE [database] statement".
 		public void ExecuteImmediate(string Command, SQLDMO_EXEC_TYPE ExecutionType, int Length)
 		{
-			Match m = Regex.Match(Command.Substring(0, Length), @"^USE \[((?:[^\]]|\]\])*)\] (.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+			Match m = Regex.Match(Command.Substring(0, Length), "^USE " + Database.QuotedName + " (.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 			string sDatabase = m.Groups[1].Value.Replace("]]", "]");
 			if (!m.Success || !m_aServer.Databases.Contains(sDatabase)) {
 				throw new Exception("Database '" + sDatabase + "' does not exist.");

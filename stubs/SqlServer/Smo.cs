@@ -116,7 +116,7 @@ namespace Microsoft.SqlServer.Management.Smo
 
 	public class Database
 	{
-		private const string QuotedName = @"\[((?:[^\]]|\]\])*)\]";
+		internal const string QuotedName = @"\[((?:[^\]]|\]\])*)\]";
 		private const string QuotedText = @"'((?:[^']|'')*)'";
 		private readonly Server m_aServer;
 		// The database's tables, by name; a procedure answers with the table of its name.
