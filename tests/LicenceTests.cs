@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using Microsoft.Win32;
 using QA_LicenceNET;
 using Xunit;
@@ -13,11 +15,11 @@ namespace Tests
 
 		// A licence and an activation file of our own, with signatures made up, and the registry
 		// value that names their folder.
-		private Licence Write(string sValidTill)
+		private Licence Write(string sValidTill, string sHardwareProfile = "")
 		{
 			Directory.CreateDirectory(m_sFolder);
 			File.WriteAllText(m_sFolder + "licence.xml", "<licence licence_id=\"L1\"><user_profile user_id=\"U7\"><name>Firm</name></user_profile>"
-				+ "<licence_detail><licence_valid_till>" + sValidTill + "</licence_valid_till><licence_item product_id=\"P3\">Pages</licence_item></licence_detail>"
+				+ sHardwareProfile + "<licence_detail><licence_valid_till>" + sValidTill + "</licence_valid_till><licence_item product_id=\"P3\">Pages</licence_item></licence_detail>"
 				+ "<licence_signature>" + new string('a', 512) + "</licence_signature></licence>");
 			File.WriteAllText(m_sFolder + "activation.xml", "<activation><activation_code>c0de</activation_code><activation_signature>"
 				+ new string('b', 512) + "</activation_signature></activation>");
@@ -60,6 +62,29 @@ namespace Tests
 			Assert.True(Write("2001-01-31").IsOverdueLicence());
 			Assert.False(Write("2999-01-31").IsOverdueLicence());
 			Assert.False(Write("soon").IsOverdueLicence());
+		}
+
+		// GetMac finds the adapter by its IPv4 address through iphlpapi's GetAdaptersInfo (here the
+		// stand-in libiphlpapi.so); the activation code made up here does not match.
+		[Fact]
+		public void GetMacGivesTheHardwareAddressOfTheAdapterHoldingTheIP()
+		{
+			string sIP = "127.0.0.1";
+			foreach (NetworkInterface aInterface in NetworkInterface.GetAllNetworkInterfaces())
+			{
+				foreach (UnicastIPAddressInformation aAddress in aInterface.GetIPProperties().UnicastAddresses)
+				{
+					if (aAddress.Address.AddressFamily == AddressFamily.InterNetwork)
+					{
+						Assert.Equal(aInterface.GetPhysicalAddress().ToString(), Write("2030-01-31").GetMac(aAddress.Address.ToString()));
+						if (aInterface.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+						{
+							sIP = aAddress.Address.ToString();
+						}
+					}
+				}
+			}
+			Assert.False(Write("2030-01-31", "<hardware_profile><IP_address>" + sIP + "</IP_address><CPU>2</CPU></hardware_profile>").IsLicenceActivated());
 		}
 
 		[Fact]
