@@ -70,13 +70,14 @@ namespace Tests
 		public void GetMacGivesTheHardwareAddressOfTheAdapterHoldingTheIP()
 		{
 			string sIP = "127.0.0.1";
+			Licence aLicence = Write("2030-01-31");
 			foreach (NetworkInterface aInterface in NetworkInterface.GetAllNetworkInterfaces())
 			{
 				foreach (UnicastIPAddressInformation aAddress in aInterface.GetIPProperties().UnicastAddresses)
 				{
 					if (aAddress.Address.AddressFamily == AddressFamily.InterNetwork)
 					{
-						Assert.Equal(aInterface.GetPhysicalAddress().ToString(), Write("2030-01-31").GetMac(aAddress.Address.ToString()));
+						Assert.Equal(aInterface.GetPhysicalAddress().ToString(), aLicence.GetMac(aAddress.Address.ToString()));
 						if (aInterface.NetworkInterfaceType != NetworkInterfaceType.Loopback)
 						{
 							sIP = aAddress.Address.ToString();
