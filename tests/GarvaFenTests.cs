@@ -43,6 +43,11 @@ namespace Tests
 			Assert.Equal("products", aAliases["products"].getURL());
 			Assert.Equal("products/?s=1", aAliases["products"].getURL("s=1"));
 			Assert.Equal("http://x/y.aspx?a=1&amp;b=2&amp;s=1", aAliases["ext"].getURL("s=1"));
+			// An alias added without a site URL keeps the one set before.
+			cAlias.SiteUrl = "http://site/";
+			aAliases.Add("Site", 5, "site", "", "Site", 0);
+			Assert.Equal("http://site/products", aAliases["products"].getURL());
+			cAlias.SiteUrl = "";
 			cAlias.IsUsePage404 = false;
 		}
 

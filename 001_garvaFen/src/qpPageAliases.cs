@@ -257,9 +257,11 @@ namespace garvaFen
 			if (nParentID>0) {
 				m_nParentID = nParentID;
 			}
-			// SiteUrl is static, so every constructed alias overwrites it for all aliases,
-			// including with an empty string.
-			SiteUrl = sSiteUrl;
+			// SiteUrl is static, so an alias constructed with a site URL sets it for all aliases;
+			// one constructed without keeps the URL already set.
+			if (!String.IsNullOrEmpty(sSiteUrl)) {
+				SiteUrl = sSiteUrl;
+			}
 		}
 		
 		
