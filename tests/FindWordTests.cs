@@ -66,6 +66,8 @@ namespace Tests
 			Assert.Equal(new[] { "кот", "кота", "коту" }, aFind.GetFromInterval(0, ref nSize, ref nSaturation));
 			Assert.Equal(3, nSize);
 			Assert.Equal(10, nSaturation);
+			Assert.Equal("пёс", aFind.GetDescription("пёс", "кот", "<b>", "</b>", 0));
+			Assert.Empty(aFind.GetPositions(ref aPositions));
 		}
 
 		[Fact]
@@ -73,6 +75,8 @@ namespace Tests
 		{
 			Assert.Equal("<b>Кот</b>: рыжий @<b>кот</b>@", Describe("Кот: рыжий @кот@", "кот", true, true));
 			Assert.Equal("<b>кота</b> и <b>коту</b>", Describe("кота и коту", "кот,", false, true));
+			// Codes from 192 up, an emoji's surrogates too, are word characters.
+			Assert.Equal("кот😀 и <b>кот</b>", Describe("кот😀 и кот", "кот", true, true));
 		}
 	}
 }

@@ -110,7 +110,7 @@ namespace QA_FindWordNET
         /// </summary>
         public static bool IsBreak(char c)
         {
-            int n = Convert.ToInt16(c);
+            int n = Convert.ToInt32(c);
             return n < 48 || (n >= 58 && n <= 64)
                 || (n > 90 && n < 97) || (c > 122 && c < 192);
         }

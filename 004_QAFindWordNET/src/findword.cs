@@ -66,6 +66,9 @@ namespace QA_FindWordNET
             this.searchText = Preprocess(searchText);
             Result = FindWordAPI.FindPositions(Text.ToLowerInvariant(), SearchText.ToLowerInvariant(), SearchMode, UseNoiseFiltration);
             size = Result.Count;
+            // A search without matches must not keep the positions of the one before.
+            Positions = new int[0];
+            Saturation = 0;
             if (Result.Count > 0)
             {
                 //sorted via LINQ
