@@ -54,6 +54,7 @@ namespace Tests
 		public void GetUrlDataDecodesByTheResponseCharset()
 		{
 			Assert.Equal("Привет", m_aAssembling.GetUrlData(Http.ServeOnce("Привет", "windows-1251")));
+			Assert.Equal("Привет", m_aAssembling.GetUrlData(Http.ServeOnce("Привет", "")));
 		}
 	}
 }

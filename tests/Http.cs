@@ -11,7 +11,7 @@ namespace Tests
 	internal static class Http
 	{
 		// Answers one request on 127.0.0.1 with sBody in sCharset, the charset its Content-Type
-		// names; returns the URL.
+		// names (UTF-8 when that is empty); returns the URL.
 		public static string ServeOnce(string sBody, string sCharset)
 		{
 			TcpListener aFree = new TcpListener(IPAddress.Loopback, 0);
@@ -23,7 +23,7 @@ namespace Tests
 			aListener.Start();
 			aListener.BeginGetContext(ar => {
 				HttpListenerResponse aResponse = aListener.EndGetContext(ar).Response;
-				byte[] aBody = Encoding.GetEncoding(sCharset).GetBytes(sBody);
+				byte[] aBody = Encoding.GetEncoding(sCharset == "" ? "utf-8" : sCharset).GetBytes(sBody);
 				aResponse.ContentType = "text/html; charset=" + sCharset;
 				aResponse.ContentLength64 = aBody.Length;
 				aResponse.KeepAlive = false;

@@ -95,6 +95,7 @@ namespace Tests
 		public void GetUrlDataDecodesByTheResponseCharset()
 		{
 			Assert.Equal("Привет", new Utils().GetUrlData(Http.ServeOnce("Привет", "windows-1251")));
+			Assert.Equal("Привет", new Utils().GetUrlData(Http.ServeOnce("Привет", "")));
 		}
 	}
 }

@@ -52,14 +52,16 @@ namespace QA_Assembling_COM
     public string GetUrlData(string url) { 
       var request = WebRequest.Create(url); 
       request.Credentials = CredentialCache.DefaultCredentials; 
-      var response = (HttpWebResponse)request.GetResponse(); 
-      var stream = response.GetResponseStream(); 
-      var sr = new StreamReader(stream, Encoding.GetEncoding(response.CharacterSet)); 
-      var ret = sr.ReadToEnd();
-      sr.Close();
-      stream.Close();
-      response.Close();
-      return ret; 
+      using (var response = (HttpWebResponse)request.GetResponse()) { 
+        var stream = response.GetResponseStream(); 
+        // A response that names no charset is read as UTF-8.
+        var sr = new StreamReader(stream, String.IsNullOrEmpty(response.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(response.CharacterSet)); 
+        var ret = sr.ReadToEnd();
+        sr.Close();
+        stream.Close();
+        response.Close();
+        return ret; 
+      } 
     } 
     public void AssembleContents(string customerCode, string sqlMetalPath, int siteId) { 
       var ac = new AssembleContentsController(siteId, sqlMetalPath, customerCode); 
@@ -68,7 +70,7 @@ namespace QA_Assembling_COM
   } 
   [Guid("1A5A8DDB-3023-4020-99B8-1C798C0B794B")] 
   [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)] 
-  interface _Assembling  { 
+  public interface _Assembling  { 
     [DispId(1)] 
     void AssemblePage(string customerCode, int pageId, bool firstInBatch); 
     [DispId(2)] 

@@ -8,7 +8,7 @@ namespace QA_FindWordNET
     /// </summary>
     [GuidAttribute("2FA1C5B7-2EE1-4B9A-BD46-45F884BDB774")]
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-    interface _FindWordCOM
+    public interface _FindWordCOM
     {
         [DispId(1)]
         string GetDescription(

@@ -25,17 +25,19 @@ namespace QA_UtilsNET
 			WebRequest req = WebRequest.Create(url);
 			req.Credentials = CredentialCache.DefaultCredentials;
 			
-			HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-			
-			Stream rs = resp.GetResponseStream();
-			StreamReader sr = new StreamReader(rs, Encoding.GetEncoding(resp.CharacterSet));
-			string ret = sr.ReadToEnd();
-			
-			sr.Close();
-			rs.Close();
-			resp.Close();
-			
-			return ret;
+			using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+			{
+				Stream rs = resp.GetResponseStream();
+				// A response that names no charset is read as UTF-8.
+				StreamReader sr = new StreamReader(rs, String.IsNullOrEmpty(resp.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(resp.CharacterSet));
+				string ret = sr.ReadToEnd();
+				
+				sr.Close();
+				rs.Close();
+				resp.Close();
+				
+				return ret;
+			}
 		}
 		
 		private long GetTicks()
@@ -89,7 +91,7 @@ namespace QA_UtilsNET
 	
     [System.Runtime.InteropServices.Guid("C61A5483-3A95-41AE-8477-DAE790512897")]
     [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
-	internal interface _Utils
+	public interface _Utils
 	{
 		[System.Runtime.InteropServices.DispId(1)]
 		string GetUrlData(string url);
