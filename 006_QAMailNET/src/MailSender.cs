@@ -218,9 +218,13 @@ namespace QA_MailNET
             {
                 client.Credentials = new NetworkCredential(this.Login, this.Password);
             }
-            // The message built here is not disposed, so attachment files stay open until
-            // collected.
-            client.Send(Message);
+            // The message and the client are disposed, so attachment files and the connection
+            // are closed even when the send throws.
+            using (client)
+            using (MailMessage message = Message)
+            {
+                client.Send(message);
+            }
         }
 
         /// <summary>
