@@ -69,12 +69,13 @@ namespace DALLENIX
             if (srv != null)
                 throw new Exception("Already connected.");
 
-            srv = new Microsoft.SqlServer.Management.Smo.Server(ClearInput(name));
+            // srv is set only once the server has answered, so a failed Connect can be tried again.
+            Microsoft.SqlServer.Management.Smo.Server server = new Microsoft.SqlServer.Management.Smo.Server(ClearInput(name));
 
             // http://support.microsoft.com/kb/969396 -> that KB has been created for SQL 2000 native client but it doesn't say for what SQL version this fix is published
             // the problem is that SMO is not dispatching DeleteByQuery method to the native client.
             // so we'll bypass SMO for 2005 servers to access this particular method and will use the older native client SQLDMO library
-            if (srv.Information.VersionMajor == 9)
+            if (server.Information.VersionMajor == 9)
             {
                 srv2 = new SQLDMO.SQLServer2();
                 srv2.LoginSecure = true;
@@ -83,6 +84,7 @@ namespace DALLENIX
                 // ignored because LoginSecure makes this a Windows-authenticated connection.
                 srv2.Connect(name, "", "");
             }
+            srv = server;
         }
 
         public void Disconnect()
@@ -172,13 +174,14 @@ namespace DALLENIX
             string[] instances = null;
             string[] instances32 = null;
 
-            RegistryKey RK = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server");
-            RegistryKey RK32 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\Microsoft SQL Server");
-            
-            if (RK != null)
-                instances = (string[])RK.GetValue("InstalledInstances");
-            if (RK32 != null)
-                instances32 = (string[])RK32.GetValue("InstalledInstances");
+            using (RegistryKey RK = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server"))
+            using (RegistryKey RK32 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\Microsoft SQL Server"))
+            {
+                if (RK != null)
+                    instances = (string[])RK.GetValue("InstalledInstances");
+                if (RK32 != null)
+                    instances32 = (string[])RK32.GetValue("InstalledInstances");
+            }
 
             HashSet<string> unionOfInstances = new HashSet<string>();
 
