@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
@@ -44,7 +43,7 @@ namespace garvaFen
             remove { askedNotExistsKewordEvent -= value; }
         }
 
-        private object m_bAutoAddition;
+        private bool m_bAutoAddition;
 
         public cDict()
         {
@@ -54,7 +53,7 @@ namespace garvaFen
         // AutoAddition property
         public bool AutoAddition
         {
-            get { return Conversions.ToBoolean(m_bAutoAddition); }
+            get { return m_bAutoAddition; }
             set { m_bAutoAddition = value; }
         }
 
@@ -99,7 +98,7 @@ namespace garvaFen
                     // getter without returning.
                     if (errorOccuredEvent != null)
                     {
-                        errorOccuredEvent(sKeyWord, Conversions.ToString(58), "LibDictionary", "'" + sKeyWord + "' keyword not found");
+                        errorOccuredEvent(sKeyWord, "58", "LibDictionary", "'" + sKeyWord + "' keyword not found");
                     }
                     // Raising error 58 throws, so callers that want a blank result must catch it,
                     // as the get methods below do.
@@ -123,7 +122,7 @@ namespace garvaFen
             {
                 if (errorOccuredEvent != null)
                 {
-                    errorOccuredEvent(aDictItem.KeyWord.ToLower(), Conversions.ToString(57), "LibDictionary", "'" + aDictItem.KeyWord + "' keyword already been added");
+                    errorOccuredEvent(aDictItem.KeyWord.ToLower(), "57", "LibDictionary", "'" + aDictItem.KeyWord + "' keyword already been added");
                 }
             }
         }
@@ -154,7 +153,7 @@ namespace garvaFen
             {
                 // Each key is already present, so the indexer returns the stored item without
                 // asking a handler or raising an error.
-                cDictItem aDictItem = (cDictItem)this[key];
+                cDictItem aDictItem = this[key];
                 if (aDictItem.ID == nId)
                 {
                     return aDictItem;
@@ -175,7 +174,7 @@ namespace garvaFen
             {
                 lResult = this[sKeyWord].ID;
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
                 lResult = 0;
                 Information.Err().Clear();
@@ -193,7 +192,7 @@ namespace garvaFen
             {
                 sResult = this[sKeyWord].Value;
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
                 Information.Err().Clear();
             }
@@ -219,7 +218,7 @@ namespace garvaFen
                 }
 
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
                 Information.Err().Clear();
             }
