@@ -257,8 +257,8 @@ namespace QA_FindWordNET
                     else
                     {
                         opened = true;
-                        // Part-of-speech codes 0 through 14 match the PartOfSpeech values.
-                        for (short pos = 0; pos <= 14; pos++)
+                        // Part-of-speech codes run through the PartOfSpeech values.
+                        for (short pos = (short)PartOfSpeech.wfnoun; pos <= (short)PartOfSpeech.wfinterrogative; pos++)
                         {
                             // The native call fills a zero-separated list of windows-1251 strings;
                             // a fresh zeroed buffer per call keeps earlier results from leaking
@@ -285,7 +285,7 @@ namespace QA_FindWordNET
                             {
                                 Encoding en = Encoding.GetEncoding("windows-1251");
                             
-                                char[] delimiters = new char[] { System.Convert.ToChar(0) };
+                                char[] delimiters = new char[] { '\0' };
                                 string outputString = en.GetString(outputWordForms).TrimEnd(delimiters);
                             
                                 if (!string.IsNullOrEmpty(outputString))

@@ -25,13 +25,12 @@ namespace QA_FindWordNET
                 SearchMode = exactMatch ? SearchMode.ExactMatch : SearchMode.FreeText,
                 UseNoiseFiltration = filterNoise
             };
-            string description = fw.GetDescription(
+            return fw.GetDescription(
                    text
                  , searchText
                  , startTag
                  , endTag
                  , descriptionSize);
-            return description;
         }
     }
 }

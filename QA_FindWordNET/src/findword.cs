@@ -72,10 +72,9 @@ namespace QA_FindWordNET
             if (Result.Count > 0)
             {
                 //sorted via LINQ
-                Positions = new int[Result.Count];
                 string[] positionNames = new string[Result.Count];
                 Result.Keys.CopyTo(positionNames, 0);
-                Positions = positionNames.Select(n => int.Parse(n)).OrderBy(s => s).ToArray<int>();
+                Positions = positionNames.Select(n => int.Parse(n)).OrderBy(s => s).ToArray();
                
 
                 int[] saturations = new int[Result.Count];
@@ -179,9 +178,9 @@ namespace QA_FindWordNET
             saturation = Saturation;
             SetInterval(intervalSize);
           
-            string[] substings = PositionsInInterval.Select(n => (string)Result[n.ToString()]).Distinct().ToArray();
-            arraySize = substings.Length;
-            return substings;
+            string[] substrings = PositionsInInterval.Select(n => (string)Result[n.ToString()]).Distinct().ToArray();
+            arraySize = substrings.Length;
+            return substrings;
 
         }
 
