@@ -59,7 +59,6 @@ namespace QA_Assembling_COM
         var ret = sr.ReadToEnd();
         sr.Close();
         stream.Close();
-        response.Close();
         return ret; 
       } 
     } 

@@ -34,7 +34,6 @@ namespace QA_UtilsNET
 				
 				sr.Close();
 				rs.Close();
-				resp.Close();
 				
 				return ret;
 			}
